@@ -118,6 +118,7 @@ namespace NCREOneProjectUpdate
             {
                 MessageBox.Show("解压更新文件出错，请稍后重试");
                 this.Close();
+                return;
             }
 
             if (this.lb_updateStatus.InvokeRequired)
@@ -246,7 +247,8 @@ namespace NCREOneProjectUpdate
                     if (Directory.Exists(path))
                     {
                         //如果是文件夹，则递归
-                        FilesMove(path, Path.Combine(destDirectoryName, Path.GetFileName(path)));
+                        if (!FilesMove(path, Path.Combine(destDirectoryName, Path.GetFileName(path))))
+                            return false;
                         continue;
                     }
 
@@ -287,11 +289,11 @@ namespace NCREOneProjectUpdate
             }
 
             //调用非托管dll函数需要用内存拷贝的方式传递数值
-            IntPtr url = Marshal.AllocHGlobal(Marshal.SystemDefaultCharSize * downloadUrl.Length);
+            IntPtr url = Marshal.AllocHGlobal(sizeof(char) * downloadUrl.Length);
             Marshal.Copy(downloadUrl, 0, url, downloadUrl.Length);
-            IntPtr fileName = Marshal.AllocHGlobal(Marshal.SystemDefaultCharSize * saveFileName.Length);
+            IntPtr fileName = Marshal.AllocHGlobal(sizeof(char) * saveFileName.Length);
             Marshal.Copy(saveFileName, 0, fileName, saveFileName.Length);
-            IntPtr filePath = Marshal.AllocHGlobal(Marshal.SystemDefaultCharSize * saveFilePath.Length);
+            IntPtr filePath = Marshal.AllocHGlobal(sizeof(char) * saveFilePath.Length);
             Marshal.Copy(saveFilePath, 0, filePath, saveFilePath.Length);
             try
             {
