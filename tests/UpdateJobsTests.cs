@@ -11,6 +11,7 @@ using ICSharpCode.SharpZipLib.Zip;
 using NCREOneProjectUpdate;
 using Xunit;
 
+// mainForm works in Application.StartupPath, which is the test host's folder here: each test clears what it makes there.
 public class UpdateJobsTests : IDisposable
 {
     readonly mainForm form = new mainForm(new[] { "http://127.0.0.1/update.zip", "update.zip", "QuestionBank.exe", "2.0" });
