@@ -12,7 +12,7 @@ using System.Runtime.InteropServices;
 
 namespace NCREOneProjectUpdate
 {
-    delegate void DownloadDel(char[] url, char[] saveName, char[] savePath);
+    delegate bool DownloadDel(char[] url, char[] saveName, char[] savePath);
     delegate string ControlTextDel(string text);
 
     public partial class mainForm : Form
@@ -93,7 +93,11 @@ namespace NCREOneProjectUpdate
         private void CallWhenDownloadComplete(IAsyncResult result)
         {
             DownloadDel del = ((System.Runtime.Remoting.Messaging.AsyncResult)result).AsyncDelegate as DownloadDel;
-            del.EndInvoke(result);
+            if (!del.EndInvoke(result))                             //下载失败则不再更新
+            {
+                this.Invoke(new MethodInvoker(this.Close));
+                return;
+            }
 
             if (this.lb_updateStatus.InvokeRequired)
             {
@@ -117,7 +121,7 @@ namespace NCREOneProjectUpdate
             catch (Exception)
             {
                 MessageBox.Show("解压更新文件出错，请稍后重试");
-                this.Close();
+                this.Invoke(new MethodInvoker(this.Close));
                 return;
             }
 
@@ -183,7 +187,7 @@ namespace NCREOneProjectUpdate
                 MessageBox.Show("替换更新文件出错，请稍后重试");
             }
 
-            this.Close();
+            this.Invoke(new MethodInvoker(this.Close));
         }
 
         /// <summary>
@@ -272,20 +276,21 @@ namespace NCREOneProjectUpdate
         /// <param name="downloadUrl">下载url</param>
         /// <param name="saveFileName">保存文件名</param>
         /// <param name="saveFilePath">保存文件路径</param>
-        private void DownloadUpdateZip(char[] downloadUrl, char[] saveFileName, char[] saveFilePath)
+        /// <returns>是否下载完成</returns>
+        private bool DownloadUpdateZip(char[] downloadUrl, char[] saveFileName, char[] saveFilePath)
         {
             try
             {
                 if (!InitXLDownload())
                 {
                     MessageBox.Show("下载器初始化失败，请重启软件");
-                    return;
+                    return false;
                 }
             }
             catch (Exception)
             {
                 MessageBox.Show("下载器初始化异常，请稍后重试");
-                return;
+                return false;
             }
 
             //调用非托管dll函数需要用内存拷贝的方式传递数值
@@ -300,13 +305,13 @@ namespace NCREOneProjectUpdate
                 if (!CreateAndStartXLTask(url, fileName, filePath))
                 {
                     MessageBox.Show("创建更新任务失败，请重启软件");
-                    return;
+                    return false;
                 }
             }
             catch (Exception)
             {
                 MessageBox.Show("创建或启动更新任务出现异常，请稍后重试");
-                return;
+                return false;
             }
 
             if (this.lb_updateStatus.InvokeRequired)
@@ -364,6 +369,7 @@ namespace NCREOneProjectUpdate
             Marshal.FreeHGlobal(filePath);
             //卸载迅雷下载组件
             UnInitXLDownload();
+            return true;
         }
         #endregion
 

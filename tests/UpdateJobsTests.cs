@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -77,6 +79,26 @@ public class UpdateJobsTests : IDisposable
         server.Stop();
 
         Assert.Equal(zip, File.ReadAllBytes(Path.Combine(update, "update.zip")));
+    }
+
+    [Fact]
+    public void AFailedDownloadClosesTheWindowWithoutStartingTheUpdate()
+    {
+        //保存文件夹里没有 nodir，下载任务建不起来；窗口在自己的界面线程上运行，它弹出的每个提示框都按确定关掉
+        mainForm window = new mainForm(new[] { "http://127.0.0.1/update.zip", "nodir/update.zip", "QuestionBank.exe", "2.0" });
+        Thread ui = new Thread(() => Application.Run(window)) { IsBackground = true };
+        ui.Start();
+        HashSet<Form> answered = new HashSet<Form>();
+        for (int wait = 0; !ui.Join(100); wait++)
+        {
+            Assert.True(wait < 300, "the update window did not close");
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != window && f.IsHandleCreated).ToArray())
+                if (answered.Add(box))
+                    box.BeginInvoke(new MethodInvoker(() => box.DialogResult = DialogResult.OK));
+        }
+
+        Label status = (Label)typeof(mainForm).GetField("lb_updateStatus", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+        Assert.Equal("准备下载更新文件", status.Text);
     }
 
     [Fact]
